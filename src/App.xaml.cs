@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace pelteVo
+{
+    public partial class App : Application
+    {
+    }
+}
