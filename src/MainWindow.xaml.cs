@@ -61,8 +61,6 @@ namespace pelteVo
                 Directory.CreateDirectory(appdataPath);
             }
 
-            WebView_Ini();
-
             string[] args = System.Environment.GetCommandLineArgs();
             // datF stays -1 unless the first argument is one of the three values. At -1 no data is
             // loaded and no form is filled.
@@ -81,9 +79,8 @@ namespace pelteVo
                     datF = 2;
                 }
             }
-            // Setting the index raises SelectionChanged, which loads the data and opens that
-            // carrier's page. With -1 nothing is selected and no page opens.
-            comboBox1.SelectedIndex = datF;
+
+            WebView_Ini();
         }
 
         /// <summary>
@@ -96,6 +93,12 @@ namespace pelteVo
             {
                 var environment = await CoreWebView2Environment.CreateAsync(null, appdataPath, null);
                 await wV.EnsureCoreWebView2Async(environment);
+
+                // Setting the index raises SelectionChanged, which loads the data and opens that
+                // carrier's page. With -1 nothing is selected and no page opens. It comes only
+                // after the per-user environment is in place: a Source set earlier would start
+                // WebView2 with the default one, and the call above would then throw.
+                comboBox1.SelectedIndex = datF;
             }
             catch
             {
@@ -138,9 +141,13 @@ namespace pelteVo
                 strAdd5Path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop) + "\\add5.sys";
             }
 
-            // Always 22 entries. A short file stops at the first missing line, and the catch keeps
-            // what was read so far.
+            // Always 22 entries, empty until read. A short file stops at the first missing line,
+            // and the catch keeps what was read so far; the rest stay empty.
             dat = new string[22];
+            for (int i = 0; i < 22; i++)
+            {
+                dat[i] = "";
+            }
             if (File.Exists(strAdd5Path) == true)
             {
                 try
