@@ -181,7 +181,9 @@ namespace pelteVo
                 string strAddBackup = "";
                 string strPCAddress = "";
 
-                if (strConv != "")
+                // A lookup whose last word does not stand in the file's address is treated as no
+                // hit, so the address is kept whole.
+                if (strConv != "" && dat[1].IndexOf(strConv.Substring(strConv.LastIndexOf(" ") + 1)) > -1)
                 {
                     // The last space-separated word of the lookup result is searched for in the
                     // file's address. Whatever follows it there is kept and appended, so the
@@ -198,8 +200,9 @@ namespace pelteVo
                 }
                 else
                 {
-                    // This prefix marks an address whose postcode had no lookup hit. The fill
-                    // methods test for it, strip it and put the whole address into a single field.
+                    // This prefix marks an address whose postcode had no usable lookup hit. The
+                    // fill methods test for it, strip it and put the whole address into a single
+                    // field.
                     dat[1] = "★☆" + nsStrConv.ConvWide(dat[1]);                       //郵便番号ありません　住所
                     dat[2] = nsStrConv.ConvWide(dat[2]);                               //郵便番号ありません　建物
                 }
@@ -208,6 +211,9 @@ namespace pelteVo
             {
                 dat[1] = nsStrConv.ConvWide(dat[1]);                                   //住所
                 dat[2] = nsStrConv.ConvWide(dat[2]);                                   //建物
+                // An address with no space to split on is marked too, so it goes whole into a
+                // single field.
+                if (dat[1].IndexOf("　") < 0) dat[1] = "★☆" + dat[1];
             }
 
             // The hyphen goes in only after the lookup, which needs the plain 7 digits. For
@@ -326,6 +332,9 @@ namespace pelteVo
             str = str.Replace("+81", "0");
 
             string strOut = str;
+            // Hyphens already in the number are dropped before it is split, e.g. 03-12345678
+            // gives 03-1234-5678. A number that cannot be split comes back as it came in.
+            str = str.Replace("-", "");
             string str2;
             string strFileName;
 
@@ -427,7 +436,9 @@ namespace pelteVo
         {
             if (e.Key == Key.Return)
             {
-                wV.Source = new System.Uri(textBox1.Text);
+                // A text that is not an absolute address, such as one without a scheme, is ignored.
+                Uri uri;
+                if (Uri.TryCreate(textBox1.Text, UriKind.Absolute, out uri)) wV.Source = uri;
             }
         }
 
@@ -489,8 +500,9 @@ namespace pelteVo
                 btn.Background = (System.Windows.Media.Brush)imgWork;
 
                 // Releases the GDI handle from GetHbitmap once the BitmapSource has been built
-                // from it.
+                // from it, then the bitmap itself.
                 DeleteObject(ptr);
+                workImg.Dispose();
             }
         }
 
@@ -510,6 +522,7 @@ namespace pelteVo
                 btn.Background = (System.Windows.Media.Brush)imgWork;
 
                 DeleteObject(ptr);
+                workImg.Dispose();
             }
         }
 
