@@ -497,7 +497,7 @@ namespace pelteVo
                 ImageBrush imgWork = new ImageBrush();
                 imgWork.ImageSource = Imaging.CreateBitmapSourceFromHBitmap(ptr, IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
 
-                btn.Background = (System.Windows.Media.Brush)imgWork;
+                btn.Background = imgWork;
 
                 // Releases the GDI handle from GetHbitmap once the BitmapSource has been built
                 // from it, then the bitmap itself.
@@ -519,7 +519,7 @@ namespace pelteVo
                 ImageBrush imgWork = new ImageBrush();
                 imgWork.ImageSource = Imaging.CreateBitmapSourceFromHBitmap(ptr, IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
 
-                btn.Background = (System.Windows.Media.Brush)imgWork;
+                btn.Background = imgWork;
 
                 DeleteObject(ptr);
                 workImg.Dispose();
@@ -670,7 +670,7 @@ namespace pelteVo
             await wV.ExecuteScriptAsync("document.getElementsByName('dst_co_nm')[0].value = '" + JsEscape(dat[3]) + "';");
             // The person name splits into family and given name on the full-width space that
             // ConvWide produced.
-            str = (dat[4] + "　　　　") .Split('　');
+            str = (dat[4] + "　　　　").Split('　');
             await wV.ExecuteScriptAsync("document.getElementsByName('dst_last_nm')[0].value = '" + JsEscape(str[0]) + "';");
             await wV.ExecuteScriptAsync("document.getElementsByName('dst_first_nm')[0].value = '" + JsEscape(str[1]) + "';");
 
