@@ -295,16 +295,16 @@ namespace pelteVo
             // again.
             for (int i = num.Length - 1; i > -1; i--)
             {
-                int i2 = 0;
+                int found = 0;
                 for (int j = 0; j < 10; j++)
                 {
                     if (strOut.Substring(i, 1) == j.ToString())
                     {
-                        i2 = 1;
+                        found = 1;
                         break;
                     }
                 }
-                if (i2 == 0)
+                if (found == 0)
                 {
                     strOut = strOut.Substring(0, i) + strOut.Substring(i + 1);
                 }
@@ -335,7 +335,7 @@ namespace pelteVo
             // Hyphens already in the number are dropped before it is split, e.g. 03-12345678
             // gives 03-1234-5678. A number that cannot be split comes back as it came in.
             str = str.Replace("-", "");
-            string str2;
+            string strAreaCode;
             string strFileName;
 
             string strAppDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
@@ -370,15 +370,15 @@ namespace pelteVo
                     {
                         while (sr.EndOfStream == false)
                         {
-                            str2 = sr.ReadLine();
-                            if (str.Substring(0, str2.Length) == str2)
+                            strAreaCode = sr.ReadLine();
+                            if (str.Substring(0, strAreaCode.Length) == strAreaCode)
                             {
                                 // With an area code of n digits, the number splits as n, 6-n and
                                 // the last 4 digits. For example, "03" with 0312345678 gives
                                 // 03-1234-5678. The first matching line wins, so file order
                                 // decides between overlapping prefixes. With no match the number
                                 // is returned as it came in.
-                                strOut = str.Substring(0, str2.Length) + "-" + str.Substring(str2.Length, 10 - str2.Length - 4) + "-" + str.Substring(6, 4);
+                                strOut = str.Substring(0, strAreaCode.Length) + "-" + str.Substring(strAreaCode.Length, 10 - strAreaCode.Length - 4) + "-" + str.Substring(6, 4);
                                 break;
                             }
                         }
