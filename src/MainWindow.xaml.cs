@@ -144,7 +144,7 @@ namespace pelteVo
             // Always 22 entries, empty until read. A short file stops at the first missing line,
             // and the catch keeps what was read so far; the rest stay empty.
             dat = new string[22];
-            for (int i = 0; i < 22; i++)
+            for (int i = 0; i < dat.Length; i++)
             {
                 dat[i] = "";
             }
@@ -158,7 +158,7 @@ namespace pelteVo
                         sr.ReadLine();
                         sr.ReadLine();
 
-                        for (int i = 0; i < 22; i++)
+                        for (int i = 0; i < dat.Length; i++)
                         {
                             dat[i] = sr.ReadLine().Replace("#$%&", "");
                         }
@@ -269,7 +269,7 @@ namespace pelteVo
                             str = sr.ReadLine();
                             if (str.Substring(0, 7) == num)
                             {
-                                // Line layout assumed by this slice: a 7-digit code, one separator
+                                // Line layout assumed here: a 7-digit code, one separator
                                 // character, the address, then a 7-character tail that is dropped.
                                 // Underscores become spaces. For a 30-character line the result is
                                 // Substring(8, 15). A line shorter than 7 characters throws, and
